@@ -320,7 +320,7 @@ namespace Selectinator.Selection
         public int SeedCount { get; private set; }
         public int CandidateCount { get { return Cost?.Length ?? 0; } }
         public GrowthMode Mode { get; protected set; }
-        public bool IsStepMode { get { return Mode != GrowthMode.Euclidean && Mode != GrowthMode.Box; } }
+        public bool IsStepMode { get { return Mode != GrowthMode.Spherical && Mode != GrowthMode.Box; } }
         public abstract string Describe();
         public bool IsValid { get { return CandidateCount > 0 && SeedCount > 0; } }
 

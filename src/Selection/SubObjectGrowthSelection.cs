@@ -278,7 +278,7 @@ namespace Selectinator.Selection
 
         // Edge loop: a border edge continues into the single other border edge at each end; an interior
         // edge continues only through a valence-4 vertex, into the one edge sharing no face with it.
-        private static void MeshEdgeLoopAdj(Mesh m, int start, List<int>[] adj)
+        internal static void MeshEdgeLoopAdj(Mesh m, int start, List<int>[] adj)
         {
             var e = m.TopologyEdges; var tv = m.TopologyVertices;
             for (int i = 0; i < e.Count; i++)
