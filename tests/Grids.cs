@@ -29,6 +29,19 @@ namespace Selectinator.Tests
             return m;
         }
 
+        /// <summary>The topology edge between mesh vertices a and b.</summary>
+        public static int Edge(Mesh m, int a, int b)
+        {
+            var te = m.TopologyEdges;
+            int ta = m.TopologyVertices.TopologyVertexIndex(a), tb = m.TopologyVertices.TopologyVertexIndex(b);
+            for (int e = 0; e < te.Count; e++)
+            {
+                var ends = te.GetTopologyVertices(e);
+                if ((ends.I == ta && ends.J == tb) || (ends.I == tb && ends.J == ta)) return e;
+            }
+            return -1;
+        }
+
         /// <summary>A new active document holding the geometry, and its object.</summary>
         public static RhinoObject Add(GeometryBase geometry)
         {
