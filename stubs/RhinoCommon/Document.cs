@@ -190,7 +190,7 @@ namespace Rhino.DocObjects
         bool _selected;
         internal GripObject(int index, Point3d location) { Index = index; CurrentLocation = location; }
         public int Index { get; }
-        public Point3d CurrentLocation { get; set; }
+        public Point3d CurrentLocation { get; }
         /// <summary>0 when not selected, 1 when selected.</summary>
         public int IsSelected(bool checkSubObjects) => _selected ? 1 : 0;
 
