@@ -70,10 +70,13 @@ namespace Selectinator.Tests
             var slider = panel.Find<CenterSlider>(s => true);
             Assert.True(slider.Centered);
             Assert.True(Shown(panel, "Steps (± direction)"));
-            panel.Amount().Value = 1;
-            Assert.Equal(new[] { 8, 9, 14, 15 }, Grids.Selected(ro));
             panel.Amount().Value = -1;
             Assert.Equal(new[] { 14, 15, 20, 21 }, Grids.Selected(ro));
+            // Two steps down (y = 1, 0) and three up: each click is one step of the side it moves on.
+            panel.Button("+").PerformClick();
+            panel.Button("+").PerformClick();
+            Assert.Equal(new[] { 8, 9, 14, 15 }, Grids.Selected(ro));
+            Assert.Equal(1, panel.Amount().Value);
 
             panel.Box("From center").Checked = true;
             Assert.False(slider.Centered);

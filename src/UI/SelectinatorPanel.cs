@@ -707,7 +707,8 @@ public class SelectinatorPanel : Panel
     double step;
     // Radius modes have no discrete steps, so each click moves 5% of the slider range.
     if (!_selection.IsStepMode) step = 0.05;
-    else if (DirectionalActive) step = 1.0 / (2.0 * Math.Max(_selection.RightMax, _selection.LeftMax));
+    // Directional: one step of the side the slider moves on (plus above the centre, minus below).
+    else if (DirectionalActive) step = 1.0 / (2.0 * (_radius.Value01 + direction * 1e-9 > 0.5 ? _selection.RightMax : _selection.LeftMax));
     else step = 1.0 / _selection.MaxCost;
     _radius.Value01 += direction * step;
   }
