@@ -80,17 +80,16 @@ namespace EtoPlatform
 
         void Set(string name, object value)
         {
-            object old = Get(name, value?.GetType() ?? typeof(object));
             if (name == "Value" || name == "MinValue" || name == "MaxValue")
             {
+                double before = (double)Get("Value", typeof(double));
                 _values[name] = value;
-                double v = (double)Get("Value", typeof(double));
-                double clamped = Math.Min(Math.Max(v, (double)Get("MinValue", typeof(double))), (double)Get("MaxValue", typeof(double)));
-                old = name == "Value" ? old : v;
+                double clamped = Math.Min(Math.Max((double)Get("Value", typeof(double)), (double)Get("MinValue", typeof(double))), (double)Get("MaxValue", typeof(double)));
                 _values["Value"] = clamped;
-                if (!Equals(old, clamped)) StubPlatform.Callback<NumericStepper.ICallback>(Widget)?.OnValueChanged((NumericStepper)Widget, EventArgs.Empty);
+                if (before != clamped) StubPlatform.Callback<NumericStepper.ICallback>(Widget)?.OnValueChanged((NumericStepper)Widget, EventArgs.Empty);
                 return;
             }
+            object old = Get(name, value?.GetType() ?? typeof(object));
             _values[name] = value;
             if (Equals(old, value) || Widget == null) return;
             if (name == "SelectedIndex") StubPlatform.Callback<ListControl.ICallback>(Widget)?.OnSelectedIndexChanged((ListControl)Widget, EventArgs.Empty);
