@@ -43,9 +43,12 @@ namespace Selectinator.Tests
         [Fact]
         public void GrowModeRecapturesSnapsBackFromSeparatorsAndIsRememberedPerKind()
         {
-            var (_, panel) = Faces();
+            var (ro, panel) = Faces();
             var modes = panel.Modes();
+            panel.Amount().Value = 1;
             modes.Pick("Face Loop (Along)");
+            Assert.Equal("Growing from 2 of 36 faces", panel.Status());
+            Assert.Equal(new[] { 14, 15 }, Grids.Selected(ro));
             Assert.True(panel.Box("From center").Enabled);
             modes.SelectedIndex = 2;
             Assert.Equal("Face Loop (Along)", modes.SelectedValue.ToString());

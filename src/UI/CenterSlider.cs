@@ -98,7 +98,7 @@ namespace Selectinator.UI
 
             var r = new RectangleF(ThumbX - 2f, MidY - 9f, 4f, 18f);
             g.FillRectangle(thumbFill, r);
-            g.DrawRectangle(new Pen(thumbBorder, 1f), r);
+            using (var pen = new Pen(thumbBorder, 1f)) g.DrawRectangle(pen, r);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

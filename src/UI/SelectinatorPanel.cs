@@ -516,6 +516,8 @@ public class SelectinatorPanel : Panel
     if (_lastKind != (SelectionKind)(-1)) StickyMode[_lastKind] = _currentMode;
     RebuildPatternList();
     var doc = Doc;
+    // Back to the seed first, as Recapture does, so the grown set is not captured as a new seed.
+    if (_selection != null && doc != null) { _applying = true; _selection.SelectSeedOnly(doc); _applying = false; }
     // Capture runs after RebuildPatternList so it sees the new mode; the grip signature is then
     // re-baselined so this panel's own capture is not read as a user change on the next Idle tick.
     _selection = SelectionCapture.Capture(doc, _currentMode, ForceCreaseGate);   // re-capture for the new mode
