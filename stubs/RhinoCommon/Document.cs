@@ -132,7 +132,7 @@ namespace Rhino.DocObjects
             else if (Geometry is NurbsCurve c) pts.AddRange(c.Points);
             else if (Geometry is Mesh m) for (int i = 0; i < m.Vertices.Count; i++) pts.Add(new Point3d(m.Vertices[i]));
             else if (Geometry is SubD s)
-                for (var v = s.Vertices.First; v != null; v = v.Next) if (!v.IsDeleted) pts.Add(v.ControlNetPoint);
+                foreach (var v in EnumerateVertices(s)) if (!v.IsDeleted) pts.Add(v.ControlNetPoint);
             return pts;
         }
 
