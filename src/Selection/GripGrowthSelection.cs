@@ -259,8 +259,8 @@ public sealed class GripGrowthSelection : GrowthSelection
 
             int cu = srf.Points.CountU, cv = srf.Points.CountV;
             // Index 0 is the U direction and index 1 is V.
-            _closedU[o] = ((Surface)srf).IsClosed(0);
-            _closedV[o] = ((Surface)srf).IsClosed(1);
+            _closedU[o] = srf.IsClosed(0);
+            _closedV[o] = srf.IsClosed(1);
             var locToGrid = new Dictionary<(long, long, long), (int, int)>();
             for (int u = 0; u < cu; u++)
             {
@@ -561,7 +561,7 @@ public sealed class GripGrowthSelection : GrowthSelection
                     SubDVertex v = vs[i];
                     vIdx[v.Id] = sm.Vertices.Count;
                     Point3d cv = v.ControlNetPoint;
-                    _ = sm.Vertices.Add(cv.X, cv.Y, cv.Z);
+                    sm.Vertices.Add(cv.X, cv.Y, cv.Z);
                 }
                 var faces = new Dictionary<uint, SubDFace>();
                 foreach (SubDVertex v in vs)
@@ -588,7 +588,7 @@ public sealed class GripGrowthSelection : GrowthSelection
                         && vIdx.TryGetValue(f.VertexAt(2).Id, out int c)
                         && vIdx.TryGetValue(f.VertexAt(3).Id, out int d))
                     {
-                        _ = sm.Faces.AddFace(a, b, c, d);
+                        sm.Faces.AddFace(a, b, c, d);
                         // Normals are kept parallel to the faces actually added, so both lists
                         // stay in the same order.
                         normals.Add(f.SurfaceCenterNormal);

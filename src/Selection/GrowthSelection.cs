@@ -627,7 +627,7 @@ namespace Selectinator.Selection
                 // 1). The value never depends on KeepFraction, so raising the threshold only adds
                 // bands.
                 int h = (band * 73856093) ^ ((_patternSeed + 1) * 19349663);
-                h = (h ^ (int)((uint)h >> 13)) * unchecked((int)0x85EBCA6B);
+                h = (h ^ (int)((uint)h >> 13)) * (int)0x85EBCA6B;
                 h = (h ^ (int)((uint)h >> 16)) & 0xFFFFFF;
                 return (uint)h / 16777216.0;
             }

@@ -123,7 +123,7 @@ public static class SelectionCapture
         }
 
         SubObjectGrowthSelection s = SubObjectGrowthSelection.TryCreate(subObjects, mode, forceCreaseGate);
-        return s != null && s.IsValid ? (GrowthSelection)s : null;
+        return s != null && s.IsValid ? s : null;
     }
 
     /// <summary>

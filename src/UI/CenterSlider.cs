@@ -105,13 +105,13 @@ namespace Selectinator.UI
         {
             if (!Enabled) return;
             _dragging = true;
-            SetFromX((float)e.Location.X);
+            SetFromX(e.Location.X);
             e.Handled = true;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
-            if (_dragging && Enabled) SetFromX((float)e.Location.X);
+            if (_dragging && Enabled) SetFromX(e.Location.X);
         }
 
         protected override void OnMouseUp(MouseEventArgs e) => _dragging = false;
