@@ -528,7 +528,7 @@ public sealed class GripGrowthSelection : GrowthSelection
                     if (ownerTag[i] == m && _grips[i].Index >= 0 && _grips[i].Index < grid.Length)
                         grid[_grips[i].Index] = i;
                 }
-                System.Collections.Generic.HashSet<(int, int)> keys = _forceCreaseGate ? MeshCreaseKeys(om) : null;
+                HashSet<(int, int)> keys = _forceCreaseGate ? MeshCreaseKeys(om) : null;
                 AssignVertexLattice(om, grid, IsSeed, LatI, LatJ, null, keys, null);
             }
         }

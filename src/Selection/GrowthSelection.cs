@@ -41,9 +41,9 @@ namespace Selectinator.Selection
         // ---- construction helpers ----
         // Mesh crease keys for the flood fill: the physically unwelded topology edges, as
         // ordered vertex pairs; null when the mesh has none.
-        protected static HashSet<System.ValueTuple<int, int>> MeshCreaseKeys(Mesh mesh)
+        protected static HashSet<(int, int)> MeshCreaseKeys(Mesh mesh)
         {
-            var crease = new System.Collections.Generic.HashSet<System.ValueTuple<int, int>>();
+            var crease = new HashSet<(int, int)>();
             var te = mesh.TopologyEdges;
             for (int e = 0; e < te.Count; e++) if (te.IsEdgeUnwelded(e))
             {
@@ -56,12 +56,12 @@ namespace Selectinator.Selection
             return null;
         }
 
-        protected static HashSet<System.ValueTuple<int, int>> SubdCreaseKeys(SubD subd, Mesh mm,
+        protected static HashSet<(int, int)> SubdCreaseKeys(SubD subd, Mesh mm,
             Dictionary<uint, int> vIndex)
         {
             // Every edge that is not tagged smooth is a crease, keyed by the control mesh's
             // topology vertices of its two ends.
-            var crease = new System.Collections.Generic.HashSet<System.ValueTuple<int, int>>();
+            var crease = new HashSet<(int, int)>();
             var tv = mm.TopologyVertices;
             foreach (var e in subd.Edges)
             {
@@ -87,7 +87,7 @@ namespace Selectinator.Selection
         // per-candidate vertex normals.
         protected static void AssignVertexLattice(Mesh mesh, int[] mvToCand, bool[] isSeed,
             int[] latI, int[] latJ, Vector3d[] candNormal = null,
-            HashSet<System.ValueTuple<int, int>> creaseKeys = null, Vector3d[] faceNormals = null)
+            HashSet<(int, int)> creaseKeys = null, Vector3d[] faceNormals = null)
         {
             var tv = mesh.TopologyVertices;
             var te = mesh.TopologyEdges;
@@ -332,9 +332,9 @@ namespace Selectinator.Selection
 
         // Adjacent-cell pairs the curve steps across, with the curve scaled to a w×h box at
         // (i0, j0) and each segment walked along x, then along y.
-        private static System.Collections.Generic.HashSet<System.ValueTuple<long, long>> CurveEdgePairs(int i0, int j0, int w, int h, int order, PatternType type)
+        private static HashSet<(long, long)> CurveEdgePairs(int i0, int j0, int w, int h, int order, PatternType type)
         {
-            var pairs = new System.Collections.Generic.HashSet<System.ValueTuple<long, long>>();
+            var pairs = new HashSet<(long, long)>();
             var pts = type == PatternType.Hilbert ? HilbertPoints(order) : LSystemPoints(order, type);
             if (pts.Count == 0) return pairs;
             int minX = int.MaxValue, maxX = int.MinValue, minY = int.MaxValue, maxY = int.MinValue;
@@ -490,7 +490,7 @@ namespace Selectinator.Selection
             gi = new int[n]; gj = new int[n];
             for (int k = 0; k < n; k++) { gi[k] = int.MinValue; gj[k] = int.MinValue; }
             if (Pos == null) return;
-            var pts = new System.Collections.Generic.List<Point3d>();
+            var pts = new List<Point3d>();
             for (int k = 0; k < n; k++) if (!double.IsInfinity(Cost[k])) pts.Add(Pos[k]);
             // A plane fit needs at least 3 reached points. With fewer, every coordinate stays
             // int.MinValue.
@@ -517,7 +517,7 @@ namespace Selectinator.Selection
             }
         }
 
-        private static void RasterLine(int x0, int y0, int x1, int y1, System.Collections.Generic.HashSet<long> cells)
+        private static void RasterLine(int x0, int y0, int x1, int y1, HashSet<long> cells)
         {
             int dx = Math.Abs(x1 - x0), dy = Math.Abs(y1 - y0);
             int sx = x0 < x1 ? 1 : -1, sy = y0 < y1 ? 1 : -1;
@@ -681,7 +681,7 @@ namespace Selectinator.Selection
                 || filter.Type == PatternType.SierpinskiTriangle || filter.Type == PatternType.Vicsek
                 || filter.Type == PatternType.CantorDust;
             HashSet<long> curveCells = null;
-            HashSet<System.ValueTuple<long, long>> curveEdges = null;
+            HashSet<(long, long)> curveEdges = null;
             int fcenterI = 0, fcenterJ = 0, fW = 1, fMaxDI = 1, fMaxDJ = 1; // fractal: cell grid + max deviation per axis
             int[] gi = null, gj = null;
             bool latticeMesh = (isCurved || isFractalBlock) && EdgeVAI != null;

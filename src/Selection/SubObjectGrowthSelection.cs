@@ -963,7 +963,7 @@ namespace Selectinator.Selection
                         if (LatI[s] == int.MinValue) continue;
                         // Chebyshev distance makes a square ring per step. For example, seed (0,
                         // 0) and candidate (3, −1) give cost 3.
-                        double d = System.Math.Max(System.Math.Abs(LatI[i] - LatI[s]), System.Math.Abs(LatJ[i] - LatJ[s]));
+                        double d = Math.Max(Math.Abs(LatI[i] - LatI[s]), Math.Abs(LatJ[i] - LatJ[s]));
                         if (d < best) best = d;
                     }
                 }
