@@ -599,23 +599,23 @@ public sealed class GripGrowthSelection : GrowthSelection
                 HashSet<(int, int)> crease = null;
                 if (_forceCreaseGate)
                 {
-                Rhino.Geometry.Collections.MeshTopologyVertexList top = sm.TopologyVertices;
-                crease = new HashSet<(int, int)>();
-                foreach (SubDVertex v in vs)
-                {
-                    foreach (SubDEdge e in v.Edges)
+                    Rhino.Geometry.Collections.MeshTopologyVertexList top = sm.TopologyVertices;
+                    crease = new HashSet<(int, int)>();
+                    foreach (SubDVertex v in vs)
                     {
-                        if (e != null && e.Tag != SubDEdgeTag.Smooth && e.Tag != SubDEdgeTag.SmoothX && e.VertexFrom != null && e.VertexTo != null
-                            && vIdx.TryGetValue(e.VertexFrom.Id, out int cu) && vIdx.TryGetValue(e.VertexTo.Id, out int cwv))
+                        foreach (SubDEdge e in v.Edges)
                         {
-                            // Keys use topology vertex indices and are stored as (low, high) so
-                            // either edge direction finds the same key.
-                            int qa = top.TopologyVertexIndex(cu);
-                            int qb = top.TopologyVertexIndex(cwv);
-                            crease.Add(qa < qb ? (qa, qb) : (qb, qa));
+                            if (e != null && e.Tag != SubDEdgeTag.Smooth && e.Tag != SubDEdgeTag.SmoothX && e.VertexFrom != null && e.VertexTo != null
+                                && vIdx.TryGetValue(e.VertexFrom.Id, out int iFrom) && vIdx.TryGetValue(e.VertexTo.Id, out int iTo))
+                            {
+                                // Keys use topology vertex indices and are stored as (low, high) so
+                                // either edge direction finds the same key.
+                                int qa = top.TopologyVertexIndex(iFrom);
+                                int qb = top.TopologyVertexIndex(iTo);
+                                crease.Add(qa < qb ? (qa, qb) : (qb, qa));
+                            }
                         }
                     }
-                }
                 }
 
                 var grid = new int[sm.Vertices.Count];

@@ -56,13 +56,13 @@ namespace Selectinator.Selection
             return null;
         }
 
-        protected static HashSet<(int, int)> SubdCreaseKeys(SubD subd, Mesh mm,
+        protected static HashSet<(int, int)> SubdCreaseKeys(SubD subd, Mesh cage,
             Dictionary<uint, int> vIndex)
         {
             // Every edge that is not tagged smooth is a crease, keyed by the control mesh's
             // topology vertices of its two ends.
             var crease = new HashSet<(int, int)>();
-            var tv = mm.TopologyVertices;
+            var tv = cage.TopologyVertices;
             foreach (var e in subd.Edges)
             {
                 // Only non-smooth tags count as creases. Edges whose ends are missing from vIndex
@@ -203,11 +203,11 @@ namespace Selectinator.Selection
             var vI = new int[nv];
             var vJ = new int[nv];
             var rot = new int[nv];
-            var Q = new Queue<int>();
-            visited[start] = true; Q.Enqueue(start);
-            while (Q.Count > 0)
+            var queue = new Queue<int>();
+            visited[start] = true; queue.Enqueue(start);
+            while (queue.Count > 0)
             {
-                int mv = Q.Dequeue();
+                int mv = queue.Dequeue();
                 var ord = Ordered(mv); if (ord == null) continue;
                 for (int s = 0; s < 4; s++)
                 {
@@ -235,17 +235,17 @@ namespace Selectinator.Selection
                     // always 2 apart, which the back-slot formula relies on.
                     switch (ea) { case 0: ni++; break; case 1: nj++; break; case 2: ni--; break; case 3: nj--; break; }
                     vI[nb] = ni; vJ[nb] = nj; rot[nb] = eb; visited[nb] = true;
-                    Q.Enqueue(nb);
+                    queue.Enqueue(nb);
                 }
             }
             for (int mv = 0; mv < nv; mv++)
             {
                 if (!visited[mv]) continue;
-                var nv_ = candNormal != null ? NormalAt(mv) : Vector3d.Zero;
+                var normal = candNormal != null ? NormalAt(mv) : Vector3d.Zero;
                 foreach (int idx in tv.MeshVertexIndices(mv))
                 {
                     int c = idx < mvToCand.Length ? mvToCand[idx] : -1;
-                    if (c >= 0) { latI[c] = vI[mv]; latJ[c] = vJ[mv]; if (candNormal != null) candNormal[c] = nv_; }
+                    if (c >= 0) { latI[c] = vI[mv]; latJ[c] = vJ[mv]; if (candNormal != null) candNormal[c] = normal; }
                 }
             }
         }
@@ -787,24 +787,24 @@ namespace Selectinator.Selection
                                 int nthVal = Math.Max(0, filter.Nth);
                                 int offVal = filter.Offset; // lane shift, not clamped
                                 if (DoubledLattice) { nthVal *= 2; offVal *= 2; }
-                                int TileDimI = MotifH + nthVal, TileDimJ = MotifW + nthVal;
+                                int tileDimI = MotifH + nthVal, tileDimJ = MotifW + nthVal;
                                 if (DoubledLattice)
                                 {
                                     // On the doubled lattice the tile sizes are forced even, so
                                     // each tile lines up with the vertex lattice.
-                                    if ((TileDimI & 1) != 0) TileDimI += 1;
-                                    if ((TileDimJ & 1) != 0) TileDimJ += 1;
+                                    if ((tileDimI & 1) != 0) tileDimI += 1;
+                                    if ((tileDimJ & 1) != 0) tileDimJ += 1;
                                 }
                                 int li = LatI[i], lj = LatJ[i];
                                 // Floor (not truncation) keeps the lane index consistent for
                                 // negative positions, so the lane shift steps cleanly across the
                                 // origin.
-                                if (GrowAxis == 0) { int perp = (int)Math.Floor((double)li / TileDimI); lj -= offVal * perp; }
-                                else { int perp = (int)Math.Floor((double)lj / TileDimJ); li -= offVal * perp; }
+                                if (GrowAxis == 0) { int perp = (int)Math.Floor((double)li / tileDimI); lj -= offVal * perp; }
+                                else { int perp = (int)Math.Floor((double)lj / tileDimJ); li -= offVal * perp; }
                                 // This wraps to a non-negative remainder for negative positions.
-                                // For example, li = -3 with TileDimI = 4 gives 1.
-                                int r1 = ((li % TileDimI) + TileDimI) % TileDimI;
-                                int r2 = ((lj % TileDimJ) + TileDimJ) % TileDimJ;
+                                // For example, li = -3 with tileDimI = 4 gives 1.
+                                int r1 = ((li % tileDimI) + tileDimI) % tileDimI;
+                                int r2 = ((lj % tileDimJ) + tileDimJ) % tileDimJ;
                                 sel = MotifCells.Contains(Cell(r1, r2));
                             }
                             break;

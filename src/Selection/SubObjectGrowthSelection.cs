@@ -63,7 +63,7 @@ namespace Selectinator.Selection
             // Loop, ring and strip modes only fit their own component kind; a mismatch returns
             // null rather than an empty selection.
             if (!ModeAppliesTo(mode, type)) return null;
-            var candOwners = new List<RhinoObject>(); var comps2 = new List<ComponentIndex>();
+            var candOwners = new List<RhinoObject>(); var candComps = new List<ComponentIndex>();
             var positions = new List<Point3d>();
             var seed = new List<bool>(); var blocks = new List<Block>();
             foreach (var ro in owners)
@@ -72,24 +72,24 @@ namespace Selectinator.Selection
                 var sel = ro.GetSelectedSubObjects();
                 for (int i = 0; i < sel.Length; i++)
                     if (sel[i].ComponentIndexType == type) seedKeys.Add(sel[i].Index);
-                Enumerate(ro, type, candOwners, comps2, positions, seed, seedKeys, blocks);
+                Enumerate(ro, type, candOwners, candComps, positions, seed, seedKeys, blocks);
             }
             if (positions.Count == 0) return null;
-            var sel_ = new SubObjectGrowthSelection(mode, type, candOwners, comps2, positions, seed, blocks, forceCreaseGate);
+            var selection = new SubObjectGrowthSelection(mode, type, candOwners, candComps, positions, seed, blocks, forceCreaseGate);
             // A built selection that reports itself invalid is discarded, so callers get either
             // null or a usable selection.
-            return sel_.IsValid ? sel_ : null;
+            return selection.IsValid ? selection : null;
         }
 
         private static bool ModeAppliesTo(GrowthMode mode, ComponentIndexType t)
         {
-            bool sub = t == ComponentIndexType.MeshTopologyEdge || t == ComponentIndexType.SubdEdge;
+            bool subE = t == ComponentIndexType.MeshTopologyEdge || t == ComponentIndexType.SubdEdge;
             bool subF = t == ComponentIndexType.MeshFace || t == ComponentIndexType.SubdFace;
             bool subV = t == ComponentIndexType.MeshVertex || t == ComponentIndexType.MeshTopologyVertex || t == ComponentIndexType.SubdVertex;
             return mode switch
             {
                 GrowthMode.Spherical => true, GrowthMode.Box => true,
-                GrowthMode.EdgeLoop or GrowthMode.EdgeRing => sub,
+                GrowthMode.EdgeLoop or GrowthMode.EdgeRing => subE,
                 GrowthMode.FaceLoopAlong or GrowthMode.FaceLoopAcross or GrowthMode.FaceLoop => subF,
                 // Vertex Along/Across/Loop share one band rule: any mesh or SubD vertex component type
                 GrowthMode.VertexLoopAlong or GrowthMode.VertexLoopAcross or GrowthMode.VertexLoop => subV,
@@ -382,15 +382,15 @@ namespace Selectinator.Selection
 
         // Dot of the step vector from a seed face to its neighbour across the given edge slot with the
         // seed-plane normal. Compared, not absolutely signed.
-        private double StripStepDot(Block b, int local, int g, int slot, Vector3d P)
+        private double StripStepDot(Block b, int local, int g, int slot, Vector3d normal)
         {
             if (FaceEdgeCount(b, local) <= slot) return double.NegativeInfinity;
             // A missing or non-quad neighbour returns negative infinity, the same as a slot the
             // face lacks.
             if (!NextFaceAcross(b, local, slot, out int nLocal, out _) || nLocal < 0)
                 return double.NegativeInfinity;
-            var v2 = Pos[b.Start + nLocal] - Pos[g];
-            return v2 * P;
+            var step = Pos[b.Start + nLocal] - Pos[g];
+            return step * normal;
         }
 
         private void WalkStrip(Block b, int startFaceLocal, int exitPos, double[] arr)
@@ -438,9 +438,9 @@ namespace Selectinator.Selection
                 // taken.
                 foreach (int cf in topo.GetConnectedFaces(bEdge)) if (cf != localFace) { opp = cf; break; }
                 if (opp < 0) return false;
-                var of_ = topo.GetEdgesForFace(opp);
-                if (of_.Length != 4) return false;
-                int oidx = Array.IndexOf(of_, bEdge);
+                var oppEdges = topo.GetEdgesForFace(opp);
+                if (oppEdges.Length != 4) return false;
+                int oidx = Array.IndexOf(oppEdges, bEdge);
                 if (oidx < 0) return false;
                 // Leaving the next quad straight through means exiting opposite the entry edge.
                 // For example, entry at slot 1 gives exit at slot 3.
@@ -488,7 +488,7 @@ namespace Selectinator.Selection
                 var isSeedTri = new bool[tv.Count];
                 for (int l = 0; l < b.Count; l++) if (IsSeed[b.Start + l])
                     { int ti = perVertex ? tv.TopologyVertexIndex(l) : l; isSeedTri[ti] = true; }
-                var (p, mm) = VertexTopology.MeshVertexLoop(mesh, isSeedTri, mode, planeNormal);
+                var (loopPlus, loopMinus) = VertexTopology.MeshVertexLoop(mesh, isSeedTri, mode, planeNormal);
                 for (int l = 0; l < b.Count; l++)
                 {
                     // Several mesh vertices can share one topology vertex and then all receive its
@@ -497,7 +497,7 @@ namespace Selectinator.Selection
                     int gi = b.Start + l;
                     // minus is null for the single-direction modes, and the walk may return no
                     // minus array; either one skips the merge.
-                    MergeInto(plus, gi, p[ti]); if (minus != null && mm != null) MergeInto(minus, gi, mm[ti]);
+                    MergeInto(plus, gi, loopPlus[ti]); if (minus != null && loopMinus != null) MergeInto(minus, gi, loopMinus[ti]);
                 }
                 return;
             }
@@ -506,12 +506,12 @@ namespace Selectinator.Selection
                 int n = b.SubdVerts.Length;
                 var isSeedL = new bool[n];
                 for (int i = 0; i < n; i++) isSeedL[i] = IsSeed[b.Start + i];
-                var (p, mm) = VertexTopology.SubDVertexLoop(b.SubdVerts, isSeedL, mode, planeNormal);
+                var (loopPlus, loopMinus) = VertexTopology.SubDVertexLoop(b.SubdVerts, isSeedL, mode, planeNormal);
                 for (int i = 0; i < n; i++)
                 {
                     int gi = b.Start + i;
-                    MergeInto(plus, gi, p[i]);
-                    if (minus != null && mm != null) MergeInto(minus, gi, mm[i]);
+                    MergeInto(plus, gi, loopPlus[i]);
+                    if (minus != null && loopMinus != null) MergeInto(minus, gi, loopMinus[i]);
                 }
             }
         }
@@ -704,7 +704,7 @@ namespace Selectinator.Selection
                     int face = -1;
                     foreach (int f in faces)
                         if (fI[f] != int.MinValue && (face < 0 || f < face)) face = f;
-                    if (face < 0 || !NakedEdgeCoord(mesh, face, l, fI, fJ, rot, out int ci, out int cj)) continue;
+                    if (face < 0 || !FaceSideCoord(mesh, face, l, fI, fJ, rot, out int ci, out int cj)) continue;
                     LatI[b.Start + l] = ci;
                     LatJ[b.Start + l] = cj;
                     var nrm = Vector3d.Zero;
@@ -822,7 +822,7 @@ namespace Selectinator.Selection
                         // pair.
                         if ((ends.I == ta && ends.J == tb) || (ends.I == tb && ends.J == ta)) { cageEdge = ce; break; }
                     }
-                    if (cageEdge < 0 || !NakedEdgeCoord(cage, face, cageEdge, fI, fJ, rot, out int ci, out int cj)) continue;
+                    if (cageEdge < 0 || !FaceSideCoord(cage, face, cageEdge, fI, fJ, rot, out int ci, out int cj)) continue;
                     LatI[b.Start + l] = ci;
                     LatJ[b.Start + l] = cj;
                     var nrm = Vector3d.Zero;
@@ -925,7 +925,7 @@ namespace Selectinator.Selection
         }
 
         // Doubled lattice coordinate of one side of a grid face: 2 * face cell ± 1 along the side's direction.
-        private static bool NakedEdgeCoord(
+        private static bool FaceSideCoord(
             Mesh mesh, int face, int edge, int[] fI, int[] fJ, int[] rotF, out int ci, out int cj)
         {
             ci = cj = int.MinValue;
